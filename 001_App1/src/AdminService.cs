@@ -30,6 +30,9 @@ namespace App1
         // Key if the user currently is admin or not.
         static readonly string KEY_IS_ADMIN = "dkjUOH/85";
 
+        // Token the site's helpers expect with every call.
+        public const string ADMINTOKEN = "ADMIN_TOKEN_PLACEHOLDER";
+
         /// <summary>
         /// The HttpClient for all calls that need admin access.
         /// </summary>

@@ -8,7 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 
-namespace App1
+namespace App1.Services
 {
     /// <summary>
     /// Static service: state lives in static fields, so Init must run before any upload or delete,
@@ -73,7 +73,7 @@ namespace App1
 				{
 					Console.WriteLine("FTP Upload: " + item.images + " Filename: " + item.upload_image_name);
 
-					using (var sftp = new SftpClient(new ConnectionInfo("files.example", AppConfig.FTP_USERNAME, new PasswordAuthenticationMethod(AppConfig.FTP_USERNAME, AppConfig.FTP_PASSWORD))))
+					using (var sftp = new SftpClient(new ConnectionInfo(AppConfig.FTP_HOST, AppConfig.FTP_USERNAME, new PasswordAuthenticationMethod(AppConfig.FTP_USERNAME, AppConfig.FTP_PASSWORD))))
 					{
 						sftp.Connect();
 

@@ -40,6 +40,7 @@ namespace App1
 
 			BindingContext = sourceItem;
             CurrentItem = sourceItem;
+            WebView.Source = new HtmlWebViewSource { Html = sourceItem.description };
 
             EnableDeleteButton(UserListModel.UserCanDeleteEvent(AdminService.Username, sourceItem));
         }

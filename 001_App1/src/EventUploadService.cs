@@ -14,7 +14,7 @@ namespace App1
     {
         private const string QUERY_CREATE = "plugins/services/joomla/helpers/dpevents.php?action=putevent";
         private const string QUERY_DELETE = "plugins/services/joomla/helpers/dpevents.php?action=deleteevent";
-        private const string SFTP_HOST = "sftp-host.example";
+        private static string SFTP_HOST { get { return AppConfig.FTP_HOST; } }
         private const string ADMIN_TOKEN = "ADMIN_TOKEN_PLACEHOLDER";
         private static HttpClient HttpClient;
 

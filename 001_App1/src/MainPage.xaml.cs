@@ -423,7 +423,7 @@ namespace App1 {
 					break;
 				case LoginPage.AdminActions.AddEvent:
 					var max2 = RemoteSettingsService.Settings[RemoteSettingsService.SettingTypes.MaxArticlesPerDay];
-					if (ArticleUploadService.ArticlesUploadedToday < max2) {
+					if (EventUploadService.EventsUploadedToday < max2) {
 						ShowAddEventPage();
 					} else {
 						DisplayAlert("Momentan nicht möglich", "Sie können pro Tag maximal " + max2.ToString() + " Termine erstellen.", "OK");
