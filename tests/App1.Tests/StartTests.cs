@@ -1,0 +1,25 @@
+using Xunit;
+
+namespace App1.Tests;
+
+// Job 1: the app starts with the site's featured articles in their department tabs and the
+// events in the events state, sorted by start.
+public class StartTests
+{
+    [Fact]
+    public void StartShowsArticlesByDepartmentAndEventsByStart()
+    {
+        using var phone = new TestPhone();
+        Assert.Contains("TABS [Alle] | Hauptverein | Fußball | Ski | Fitness | Bike | Stockschützen", phone.Screen);
+        Assert.Contains("ListView#all 6 rows", phone.Screen);
+        Assert.DoesNotContain("Trainingszeiten", phone.Screen); // article 7 is not featured
+
+        string fussball = phone.Do("tab Fußball");
+        Assert.Contains("ListView#fussball 1 rows", fussball);
+        Assert.Contains("ROW 0: Fußball | Heimsieg zum Rückrundenauftakt", fussball);
+
+        string events = phone.Do("tap ButtonShowEvents");
+        Assert.DoesNotContain("TABS", events);
+        Assert.Matches("ROW 0: Sommerfest[^\n]*\nROW 1: Skiwochenende[^\n]*\nROW 2: Vereinsausflug[^\n]*\nROW 3: Fitness-Camp", events);
+    }
+}
