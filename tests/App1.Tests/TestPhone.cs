@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 
@@ -18,16 +17,12 @@ public sealed class TestPhone : IDisposable
 
     public TestPhone(params string[] args)
     {
-        string config = typeof(TestPhone).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "Debug";
-        string dll = null;
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null && !File.Exists(dll); dir = dir.Parent)
-            dll = Path.Combine(dir.FullName, "stubs", "Phone", "bin", config, "net10.0", "Phone.dll");
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8, StandardInputEncoding = new UTF8Encoding(false)
         };
-        start.ArgumentList.Add(dll);
+        start.ArgumentList.Add(TestSite.BuiltDll("Phone"));
         foreach (string arg in args) start.ArgumentList.Add(arg);
         start.Environment["APP1_BASE_URL"] = Site.BaseUrl;
         start.Environment["APP1_FTP_HOST"] = "127.0.0.1";

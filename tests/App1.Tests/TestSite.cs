@@ -20,11 +20,7 @@ public sealed class TestSite : IDisposable
 
     public TestSite()
     {
-        string config = typeof(TestSite).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "Debug";
-        string dll = null;
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null && !File.Exists(dll); dir = dir.Parent)
-            dll = Path.Combine(dir.FullName, "stubs", "Site", "bin", config, "net10.0", "Site.dll");
-        if (!File.Exists(dll)) throw new FileNotFoundException("stubs/Site is not built (" + config + ")");
+        string dll = BuiltDll("Site");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -51,6 +47,16 @@ public sealed class TestSite : IDisposable
             Dispose();
             lock (output) throw new InvalidOperationException("The Site did not start:\n" + output);
         }
+    }
+
+    // stubs/<project>/bin/<this configuration>/net10.0/<project>.dll, found above the test assembly.
+    public static string BuiltDll(string project)
+    {
+        string config = typeof(TestSite).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "Debug";
+        string dll = null;
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null && !File.Exists(dll); dir = dir.Parent)
+            dll = Path.Combine(dir.FullName, "stubs", project, "bin", config, "net10.0", project + ".dll");
+        return File.Exists(dll) ? dll : throw new FileNotFoundException("stubs/" + project + " is not built (" + config + ")");
     }
 
     public void Dispose()
