@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+using System.Net.Http;
+using Xunit;
+
+namespace App1.Tests;
+
+// Jobs 2-8 of issue 5 (reading, commenting, deleting), each driven through the Phone as a person
+// would against its own Site. Seed: article 1 "Heimsieg zum Rückrundenauftakt" (Fußball, 12 views,
+// comments 1 "Super Spiel :) (y)" by Maria Mitglied and 2 "Weiter so!"), event 1 "Sommerfest am
+// Sportplatz" (Fußball's calendar 101).
+public class ReadingJobTests
+{
+    const string Article = "Heimsieg zum Rückrundenauftakt", Event = "Sommerfest am Sportplatz";
+
+    // Logs in from the settings page (logging out first if someone is logged in) and goes back.
+    static void LogIn(TestPhone phone, string username, string password)
+    {
+        if (phone.Do("tap ButtonShowSettings").Contains("Button#ButtonLogout")) phone.Do("tap ButtonLogout");
+        phone.Do("tap ButtonLogin");
+        phone.Do("type InputUsername " + username);
+        phone.Do("type InputPassword " + password);
+        Assert.Contains("ALERT Anmeldung erfolgreich!", phone.Do("tap Anmelden"));
+        phone.Do("accept");
+        phone.Do("back");
+    }
+
+    // Job 2: the title bar buttons switch the lists; pull to refresh reloads the list on screen.
+    [Fact]
+    public void TitleBarSwitchesListsAndRefreshReloadsThem()
+    {
+        using var phone = new TestPhone();
+        using var site = new HttpClient { BaseAddress = new System.Uri(phone.Site.BaseUrl) }; // keeps the session cookie
+
+        string events = phone.Do("tap ButtonShowEvents");
+        Assert.DoesNotContain("TABS", events);
+        Assert.Contains("ListView#EventList 4 rows", events);
+        site.PostAsync("plugins/services/joomla/helpers/dpevents.php?action=deleteevent", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["id"] = "1", ["admintoken"] = AdminService.ADMINTOKEN })).Result.EnsureSuccessStatusCode();
+        events = phone.Do("refresh");
+        Assert.Contains("ListView#EventList 3 rows", events);
+        Assert.DoesNotContain(Event, events);
+
+        string articles = phone.Do("tap ButtonShowArticles");
+        Assert.Contains("TABS [Alle] |", articles);
+        Assert.Contains("ListView#all 6 rows", articles);
+        Assert.Contains("\"status\":\"200\"", site.GetStringAsync("api/v1/index.php/user/login/admin.ski/ski123").Result);
+        site.PostAsync("api/v1/index.php/content/create/custom?basic_auth=true", new FormUrlEncodedContent(new Dictionary<string, string>
+            { ["catid"] = "18", ["title"] = "Neuschnee am Wochenende", ["introtext"] = "<p>Die Lifte laufen.</p>", ["state"] = "1", ["featured"] = "1" }))
+            .Result.EnsureSuccessStatusCode();
+        articles = phone.Do("refresh");
+        Assert.Contains("ListView#all 7 rows", articles);
+        Assert.Contains("| Neuschnee am Wochenende |", articles);
+    }
+
+    // Job 3: an article's details with comments and emoji pictures; views count; open; share.
+    [Fact]
+    public void ReadAnArticle()
+    {
+        using var phone = new TestPhone();
+        string uri = phone.Site.BaseUrl + "?option=com_content&view=article&id=1";
+
+        string page = phone.Do("select all 0");
+        Assert.Contains("TITLE " + Article, page);
+        Assert.Contains("WEB Die Erste gewinnt 3:1 gegen den FC Nachbarort & bleibt Tabellenführer.", page);
+        Assert.Contains("WEB Aufrufe: 13", page);
+        Assert.Contains("WEB Maria Mitglied, 03.03.2024\nWEB Super Spiel [img:c95ab.gif] [img:e6eeb.gif]\n", page);
+        Assert.Contains("WEB Weiter so!", page);
+        Assert.Contains("OPENED " + uri + "\n", phone.Do("tap \"Zum Artikel\""));
+        Assert.Contains("SHARED Neuer Beitrag: " + Article + ": " + uri + "\n", phone.Do("tap ButtonShare"));
+
+        phone.Do("back");
+        Assert.Contains("WEB Aufrufe: 14", phone.Do("select all 0"));
+    }
+
+    // Job 4: a logged-in member comments; an empty comment and a second one within 10 minutes are refused.
+    [Fact]
+    public void WriteAComment()
+    {
+        using var phone = new TestPhone();
+        LogIn(phone, "mitglied", "mitglied123");
+        Assert.Contains("Editor#InputComment", phone.Do("select all 0"));
+
+        Assert.Contains("ALERT Hinweis: Bitte geben Sie einen Kommentar ein.", phone.Do("tap Senden"));
+        phone.Do("accept");
+
+        phone.Do("type InputComment Bin beim nächsten Heimspiel dabei");
+        Assert.Matches(@"WEB Maria Mitglied, \d\d\.\d\d\.\d{4}\nWEB Bin beim nächsten Heimspiel dabei\n", phone.Do("tap Senden"));
+
+        phone.Do("type InputComment Noch ein Kommentar");
+        Assert.Contains("ALERT Fehler: Zwischen zwei Kommentaren müssen mindestens 10 Minuten liegen.", phone.Do("tap Senden"));
+        Assert.DoesNotContain("WEB Noch ein Kommentar", phone.Do("accept"));
+    }
+
+    // Job 5: only an admin of the article's department sees delete links; following one deletes the comment.
+    [Fact]
+    public void DeleteACommentAsDepartmentAdmin()
+    {
+        using var phone = new TestPhone();
+        LogIn(phone, "admin.ski", "ski123");
+        Assert.DoesNotContain("deletecomment", phone.Do("select all 0"));
+        phone.Do("back");
+
+        LogIn(phone, "admin.fussball", "fussball123");
+        Assert.Contains("WEB Super Spiel [img:c95ab.gif] [img:e6eeb.gif] [link: app1://deletecomment/1 Löschen]", phone.Do("select all 0"));
+        string page = phone.Do("link app1://deletecomment/1");
+        Assert.DoesNotContain("Super Spiel", page);
+        Assert.Contains("WEB Weiter so! [link: app1://deletecomment/2 Löschen]", page);
+    }
+
+    // Job 6: an admin of the department deletes an article after the confirm alert; cancel keeps it.
+    [Fact]
+    public void DeleteAnArticleAsDepartmentAdmin()
+    {
+        using var phone = new TestPhone();
+        LogIn(phone, "admin.fussball", "fussball123");
+        phone.Do("select all 0");
+        Assert.Contains("ALERT Artikel löschen: Sind Sie sicher, dass Sie diesen Artikel löschen möchten? [JETZT LÖSCHEN] [ABBRECHEN]", phone.Do("tap Löschen"));
+        Assert.Contains("TITLE " + Article, phone.Do("cancel"));
+        phone.Do("back");
+        Assert.Contains("ROW 0: Fußball | " + Article, phone.Do("refresh"));
+
+        phone.Do("select all 0");
+        Assert.Contains("ALERT Artikel löschen", phone.Do("tap Löschen"));
+        string list = phone.Do("accept");
+        Assert.Contains("ListView#all 5 rows", list);
+        Assert.DoesNotContain(Article, list);
+        Assert.Contains("ListView#fussball 0 rows", phone.Do("tab Fußball"));
+    }
+
+    // Job 7: an event's date, time and location; open it on the site; share it.
+    [Fact]
+    public void ReadAnEvent()
+    {
+        using var phone = new TestPhone();
+        string uri = phone.Site.BaseUrl + "index.php/?option=com_dpcalendar&view=event&id=1";
+        phone.Do("tap ButtonShowEvents");
+
+        string page = phone.Do("select EventList 0");
+        Assert.Contains("TITLE " + Event, page);
+        Assert.Contains("WEB Sa, 15.06.2030, 14:00 Uhr - 18:30 Uhr\nWEB Sportplatz\n", page);
+        Assert.Contains("OPENED " + uri + "\n", phone.Do("tap \"Zum Termin\""));
+        Assert.Contains("SHARED Neuer Termin: " + Event + ": " + uri + "\n", phone.Do("tap ButtonShare"));
+    }
+
+    // Job 8: an admin of the event's calendar deletes it after the confirm alert.
+    [Fact]
+    public void DeleteAnEventAsCalendarAdmin()
+    {
+        using var phone = new TestPhone();
+        LogIn(phone, "admin.fussball", "fussball123");
+        phone.Do("tap ButtonShowEvents");
+        phone.Do("select EventList 0");
+        Assert.Contains("ALERT Termin löschen: Sind Sie sicher, dass Sie diesen Termin löschen möchten?", phone.Do("tap Löschen"));
+        string list = phone.Do("accept");
+        Assert.Contains("ListView#EventList 3 rows", list);
+        Assert.DoesNotContain(Event, list);
+    }
+}
