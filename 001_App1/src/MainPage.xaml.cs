@@ -222,9 +222,10 @@ namespace App1 {
 			MessagingCenter.Subscribe<Xamarin.Forms.Application, string[]>(this, "notificationReceived", (sender, args) => {
 				Console.WriteLine("Message received:   Title: " + args[0] + "   Body: " + args[1] + "   Type: " + args[2] + "   Id: " + args[3]);
 				// A notification that arrives within the first second after start is treated as
-				// the one that launched the app, so its item opens directly; later ones ask first
-				// with an alert.
-				if(App.SecondsSinceAppStart < 1) {
+				// the one that launched the app, and one without title and body comes from a tapped
+				// notification (MainActivity.OnNewIntent), so its item opens directly; later pushes
+				// ask first with an alert.
+				if(App.SecondsSinceAppStart < 1 || (args[0] == "" && args[1] == "")) {
 					HandleNotification(args, true);
 				} else {
 					Console.WriteLine("Show Display Alert for notification");
