@@ -14,9 +14,13 @@ public class StartTests
         Assert.Contains("ListView#all 6 rows", phone.Screen);
         Assert.DoesNotContain("Trainingszeiten", phone.Screen); // article 7 is not featured
 
-        string fussball = phone.Do("tab Fußball");
-        Assert.Contains("ListView#fussball 1 rows", fussball);
-        Assert.Contains("ROW 0: Fußball | Heimsieg zum Rückrundenauftakt", fussball);
+        foreach (var (tab, list, title) in new[] { ("Hauptverein", "hauptverein", "Jahreshauptversammlung"), ("Fußball", "fussball", "Heimsieg zum Rückrundenauftakt"),
+            ("Ski", "ski", "Skikurs für Kinder"), ("Fitness", "fitness", "Neuer Fitnesskurs"), ("Bike", "bike", "Radausfahrt zum See"), ("Stockschützen", "stockschuetzen", "Stockschützen Vereinsmeister") })
+        {
+            string screen = phone.Do("tab " + tab);
+            Assert.Contains("ListView#" + list + " 1 rows", screen);
+            Assert.Contains("ROW 0: " + tab + " | " + title, screen);
+        }
 
         string events = phone.Do("tap ButtonShowEvents");
         Assert.DoesNotContain("TABS", events);
