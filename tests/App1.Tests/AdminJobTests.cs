@@ -7,18 +7,6 @@ namespace App1.Tests;
 // Jobs 9-11 of issue 5 through the phone: logging in and out, adding an article, adding an event.
 public class AdminJobTests
 {
-    // Logs in from the settings page (no stored credentials, so the login page appears) and returns to the lists.
-    static void Login(TestPhone phone, string user, string password)
-    {
-        phone.Do("tap ButtonShowSettings");
-        Assert.Contains("TITLE Anmelden", phone.Do("tap ButtonLogin"));
-        phone.Do("type InputUsername " + user);
-        phone.Do("type InputPassword " + password);
-        Assert.Contains("ALERT Anmeldung erfolgreich!: Sie sind als " + user + " angemeldet.", phone.Do("tap Anmelden"));
-        phone.Do("accept");
-        Assert.Contains("TABS", phone.Do("back"));
-    }
-
     // Job 9: empty fields do nothing, a wrong password gives the alert and the form again, the right one
     // logs in; the add button follows the admin group and goes away on logout.
     [Fact]
@@ -51,7 +39,7 @@ public class AdminJobTests
         Assert.Contains("Button#ButtonLogin \"Anmelden\"", phone.Do("tap ButtonLogout"));
         Assert.DoesNotContain("ButtonAddArticle", phone.Do("back"));
 
-        Login(phone, "mitglied", "mitglied123"); // a member of no admin group
+        phone.LogIn("mitglied", "mitglied123"); // a member of no admin group
         Assert.DoesNotContain("ButtonAddArticle", phone.Screen);
     }
 
@@ -62,7 +50,7 @@ public class AdminJobTests
     public void AddArticlesWithPhotosUpToTheDailyLimit()
     {
         using var phone = new TestPhone();
-        Login(phone, "admin.fussball", "fussball123");
+        phone.LogIn("admin.fussball", "fussball123");
         string choice = phone.Do("tap ButtonAddArticle");
         Assert.Contains("TITLE Auswahl", choice);
         Assert.Contains("Button#ButtonAddEvent \"Termin hinzufügen\"", choice);
@@ -117,7 +105,7 @@ public class AdminJobTests
     public void AddEventsWithLocationTimesAndAllDayUpToTheDailyLimit()
     {
         using var phone = new TestPhone();
-        Login(phone, "admin.fussball", "fussball123");
+        phone.LogIn("admin.fussball", "fussball123");
         phone.Do("tap ButtonAddArticle");
         string page = phone.Do("tap Termin hinzufügen");
         Assert.Contains("TITLE Neuer Termin", page);

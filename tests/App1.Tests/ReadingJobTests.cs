@@ -12,18 +12,6 @@ public class ReadingJobTests
 {
     const string Article = "Heimsieg zum Rückrundenauftakt", Event = "Sommerfest am Sportplatz";
 
-    // Logs in from the settings page (logging out first if someone is logged in) and goes back.
-    static void LogIn(TestPhone phone, string username, string password)
-    {
-        if (phone.Do("tap ButtonShowSettings").Contains("Button#ButtonLogout")) phone.Do("tap ButtonLogout");
-        phone.Do("tap ButtonLogin");
-        phone.Do("type InputUsername " + username);
-        phone.Do("type InputPassword " + password);
-        Assert.Contains("ALERT Anmeldung erfolgreich!", phone.Do("tap Anmelden"));
-        phone.Do("accept");
-        phone.Do("back");
-    }
-
     // Job 2: the title bar buttons switch the lists; pull to refresh reloads the list on screen.
     [Fact]
     public void TitleBarSwitchesListsAndRefreshReloadsThem()
@@ -77,7 +65,7 @@ public class ReadingJobTests
     public void WriteAComment()
     {
         using var phone = new TestPhone();
-        LogIn(phone, "mitglied", "mitglied123");
+        phone.LogIn("mitglied", "mitglied123");
         Assert.Contains("Editor#InputComment", phone.Do("select all 0"));
 
         Assert.Contains("ALERT Hinweis: Bitte geben Sie einen Kommentar ein.", phone.Do("tap Senden"));
@@ -96,11 +84,11 @@ public class ReadingJobTests
     public void DeleteACommentAsDepartmentAdmin()
     {
         using var phone = new TestPhone();
-        LogIn(phone, "admin.ski", "ski123");
+        phone.LogIn("admin.ski", "ski123");
         Assert.DoesNotContain("deletecomment", phone.Do("select all 0"));
         phone.Do("back");
 
-        LogIn(phone, "admin.fussball", "fussball123");
+        phone.LogIn("admin.fussball", "fussball123");
         Assert.Contains("WEB Super Spiel [img:c95ab.gif] [img:e6eeb.gif] [link: app1://deletecomment/1 Löschen]", phone.Do("select all 0"));
         string page = phone.Do("link app1://deletecomment/1");
         Assert.DoesNotContain("Super Spiel", page);
@@ -112,7 +100,7 @@ public class ReadingJobTests
     public void DeleteAnArticleAsDepartmentAdmin()
     {
         using var phone = new TestPhone();
-        LogIn(phone, "admin.fussball", "fussball123");
+        phone.LogIn("admin.fussball", "fussball123");
         phone.Do("select all 0");
         Assert.Contains("ALERT Artikel löschen: Sind Sie sicher, dass Sie diesen Artikel löschen möchten? [JETZT LÖSCHEN] [ABBRECHEN]", phone.Do("tap Löschen"));
         Assert.Contains("TITLE " + Article, phone.Do("cancel"));
@@ -147,7 +135,7 @@ public class ReadingJobTests
     public void DeleteAnEventAsCalendarAdmin()
     {
         using var phone = new TestPhone();
-        LogIn(phone, "admin.fussball", "fussball123");
+        phone.LogIn("admin.fussball", "fussball123");
         phone.Do("tap ButtonShowEvents");
         phone.Do("select EventList 0");
         Assert.Contains("ALERT Termin löschen: Sind Sie sicher, dass Sie diesen Termin löschen möchten?", phone.Do("tap Löschen"));

@@ -46,6 +46,18 @@ public sealed class TestPhone : IDisposable
         return Screen = Next();
     }
 
+    // Logs in from the settings page (logging out first if someone is logged in) and goes back.
+    public void LogIn(string username, string password)
+    {
+        if (Do("tap ButtonShowSettings").Contains("Button#ButtonLogout")) Do("tap ButtonLogout");
+        Xunit.Assert.Contains("TITLE Anmelden", Do("tap ButtonLogin"));
+        Do("type InputUsername " + username);
+        Do("type InputPassword " + password);
+        Xunit.Assert.Contains("ALERT Anmeldung erfolgreich!: Sie sind als " + username + " angemeldet.", Do("tap Anmelden"));
+        Do("accept");
+        Xunit.Assert.Contains("TABS", Do("back"));
+    }
+
     string Next()
     {
         var until = DateTime.UtcNow.AddSeconds(40);
