@@ -20,6 +20,7 @@ public class DeviceJobTests
         }
 
         using var phone = new TestPhone();
+        System.Threading.Thread.Sleep(1500); // past the app's first second, in which a push opens at once
         string push = phone.Do("push Event 2 Termin Skiwochenende kommt");
         Assert.Contains("NOTIFICATION Termin: Skiwochenende kommt", push);
         Assert.Contains("ALERT Termin: Skiwochenende kommt [Anzeigen] [Abbrechen]", push);
