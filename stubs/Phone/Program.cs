@@ -1,5 +1,5 @@
 // The phone: launches the app's MainLauncher activity as Android does, prints the screen, and takes one
-// command a line on standard input (DESIGN.md, "The phone"). After each command it waits until the app
+// command a line on standard input (README.md, "Start"). After each command it waits until the app
 // has settled and prints the screen between "== SCREEN" and "== END". A command that cannot be done
 // prints "ERROR ..." and the phone goes on; an exception in the app crashes it ("== CRASH ...", exit 1).
 using System;

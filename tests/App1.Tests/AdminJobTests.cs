@@ -4,10 +4,10 @@ using Xunit;
 
 namespace App1.Tests;
 
-// Jobs 9-11 of issue 5 through the phone: logging in and out, adding an article, adding an event.
+// The admin jobs through the phone: logging in and out, adding an article, adding an event.
 public class AdminJobTests
 {
-    // Job 9: empty fields do nothing, a wrong password gives the alert and the form again, the right one
+    // Empty fields do nothing, a wrong password gives the alert and the form again, the right one
     // logs in; the add button follows the admin group and goes away on logout.
     [Fact]
     public void LoginLogoutAndTheAddButtonFollowsTheAdminGroup()
@@ -43,7 +43,7 @@ public class AdminJobTests
         Assert.DoesNotContain("ButtonAddArticle", phone.Screen);
     }
 
-    // Job 10: the action choice, empty title or text refused, a camera photo, a library photo and the
+    // The action choice, empty title or text refused, a camera photo, a library photo and the
     // template picture; photos go over SFTP to the upload folder; the new articles show in their lists;
     // the site's MaxArticlesPerDay (3) refuses a fourth today.
     [Fact]
@@ -99,7 +99,7 @@ public class AdminJobTests
         Assert.True(File.Exists(Path.Combine(TestSite.Root, "images", "app_uploads", photo.Groups[1].Value)), photo.Value);
     }
 
-    // Job 11: the site's locations, start and end (the end moves after a later start), all day; the new
+    // The site's locations, start and end (the end moves after a later start), all day; the new
     // events show in EventList; three events today refuse a fourth, while articles are not counted.
     [Fact]
     public void AddEventsWithLocationTimesAndAllDayUpToTheDailyLimit()

@@ -5,10 +5,10 @@ using Xunit;
 
 namespace App1.Tests;
 
-// Jobs 12-14 of issue 5 through the phone: pushes, tapping a background push, offline and back.
+// The device jobs through the phone: pushes, tapping a background push, offline and back.
 public class DeviceJobTests
 {
-    // Job 12: a push while the app runs shows a notification and an alert that opens its event; a push
+    // A push while the app runs shows a notification and an alert that opens its event; a push
     // that arrives as the app starts opens its article at once; switched off, pushes show nothing.
     [Fact]
     public void PushWhileRunningAtStartAndSwitchedOff()
@@ -35,7 +35,7 @@ public class DeviceJobTests
         Assert.DoesNotContain("ALERT", silent);
     }
 
-    // Job 13: tapping a push shown while the app was in the background opens its event.
+    // Tapping a push shown while the app was in the background opens its event.
     [Fact]
     public void TappingABackgroundPushOpensItsEvent()
     {
@@ -47,7 +47,7 @@ public class DeviceJobTests
         Assert.Contains("TITLE Sommerfest am Sportplatz", opened);
     }
 
-    // Job 14: offline a refresh shows the connection alert and loads nothing; back online both lists
+    // Offline a refresh shows the connection alert and loads nothing; back online both lists
     // reload; coming back to the app reloads them.
     [Fact]
     public void OfflineNothingLoadsOnlineAndResumeReload()

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace App1.Tests;
 
-// Jobs 2-8 of issue 5 (reading, commenting, deleting), each driven through the Phone as a person
+// The reading jobs (reading, commenting, deleting), each driven through the Phone as a person
 // would against its own Site. Seed: article 1 "Heimsieg zum Rückrundenauftakt" (Fußball, 12 views,
 // comments 1 "Super Spiel :) (y)" by Maria Mitglied and 2 "Weiter so!"), event 1 "Sommerfest am
 // Sportplatz" (Fußball's calendar 101).
@@ -12,7 +12,7 @@ public class ReadingJobTests
 {
     const string Article = "Heimsieg zum Rückrundenauftakt", Event = "Sommerfest am Sportplatz";
 
-    // Job 2: the title bar buttons switch the lists; pull to refresh reloads the list on screen.
+    // The title bar buttons switch the lists; pull to refresh reloads the list on screen.
     [Fact]
     public void TitleBarSwitchesListsAndRefreshReloadsThem()
     {
@@ -40,7 +40,7 @@ public class ReadingJobTests
         Assert.Contains("| Neuschnee am Wochenende |", articles);
     }
 
-    // Job 3: an article's details with comments and emoji pictures; views count; open; share.
+    // An article's details with comments and emoji pictures; views count; open; share.
     [Fact]
     public void ReadAnArticle()
     {
@@ -60,7 +60,7 @@ public class ReadingJobTests
         Assert.Contains("WEB Aufrufe: 14", phone.Do("select all 0"));
     }
 
-    // Job 4: a logged-in member comments; an empty comment and a second one within 10 minutes are refused.
+    // A logged-in member comments; an empty comment and a second one within 10 minutes are refused.
     [Fact]
     public void WriteAComment()
     {
@@ -79,7 +79,7 @@ public class ReadingJobTests
         Assert.DoesNotContain("WEB Noch ein Kommentar", phone.Do("accept"));
     }
 
-    // Job 5: only an admin of the article's department sees delete links; following one deletes the comment.
+    // Only an admin of the article's department sees delete links; following one deletes the comment.
     [Fact]
     public void DeleteACommentAsDepartmentAdmin()
     {
@@ -95,7 +95,7 @@ public class ReadingJobTests
         Assert.Contains("WEB Weiter so! [link: app1://deletecomment/2 Löschen]", page);
     }
 
-    // Job 6: an admin of the department deletes an article after the confirm alert; cancel keeps it.
+    // An admin of the department deletes an article after the confirm alert; cancel keeps it.
     [Fact]
     public void DeleteAnArticleAsDepartmentAdmin()
     {
@@ -115,7 +115,7 @@ public class ReadingJobTests
         Assert.Contains("ListView#fussball 0 rows", phone.Do("tab Fußball"));
     }
 
-    // Job 7: an event's date, time and location; open it on the site; share it.
+    // An event's date, time and location; open it on the site; share it.
     [Fact]
     public void ReadAnEvent()
     {
@@ -130,7 +130,7 @@ public class ReadingJobTests
         Assert.Contains("SHARED Neuer Termin: " + Event + ": " + uri + "\n", phone.Do("tap ButtonShare"));
     }
 
-    // Job 8: an admin of the event's calendar deletes it after the confirm alert.
+    // An admin of the event's calendar deletes it after the confirm alert.
     [Fact]
     public void DeleteAnEventAsCalendarAdmin()
     {

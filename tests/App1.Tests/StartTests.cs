@@ -2,7 +2,7 @@ using Xunit;
 
 namespace App1.Tests;
 
-// Job 1: the app starts with the site's featured articles in their department tabs and the
+// The app starts with the site's featured articles in their department tabs and the
 // events in the events state, sorted by start.
 public class StartTests
 {
