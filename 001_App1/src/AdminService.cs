@@ -181,7 +181,8 @@ namespace App1
             password = password.TrimEnd();
 
             // Construct the request
-            String requestString = AppConfig.BASE_URL + QUERY_LOGIN + username + "/" + password;
+            // Escaped, so that a slash, question mark or hash stays part of the credentials
+            String requestString = AppConfig.BASE_URL + QUERY_LOGIN + Uri.EscapeDataString(username) + "/" + Uri.EscapeDataString(password);
             System.Console.Write("Login: " + AppConfig.BASE_URL + QUERY_LOGIN + username + " query end");
             Uri uri = new Uri(requestString);
 
@@ -232,7 +233,7 @@ namespace App1
             string session = Xamarin.Essentials.Preferences.Get(KEY_CURRENT_SESSION, "");
 
             // Construct the request
-            Uri uri = new Uri(AppConfig.BASE_URL + QUERY_LOGOUT + Username + "/" + session);
+            Uri uri = new Uri(AppConfig.BASE_URL + QUERY_LOGOUT + Uri.EscapeDataString(Username) + "/" + session);
 
             bool success = false;
             // Request

@@ -86,7 +86,16 @@ namespace App1
 
             Console.WriteLine("CommentsService LoadComments: " + uri);
 
-            var result = await HttpClientComments.GetStringAsync(uri);
+            string result;
+            try
+            {
+                result = await HttpClientComments.GetStringAsync(uri);
+            }
+            catch (Exception ex)
+            {
+                LoadError?.Invoke("Kommentare laden: " + ex.Message);
+                return null;
+            }
             Console.WriteLine("result: " + result);
 
             var data = JsonConvert.DeserializeObject<List<CommentDataItem>>(result, new JsonSerializerSettings // Convert
@@ -99,13 +108,18 @@ namespace App1
                     args.ErrorContext.Handled = true;
                 }
             });
+            if (data == null)
+            {
+                LoadError?.Invoke("Kommentare laden: keine Kommentarliste erhalten");
+                return null;
+            }
 
             for (int i = data.Count - 1; i >= 0; i--)
             {
                 CommentDataItem item = data[i];
 
                 // Replace emojis
-                item.comment = PlaceEmojis(item.comment);
+                item.comment = PlaceEmojis(Escape(item.comment));
                 // Add current article_id manually, because server doesn't send it with.
                 item.article_id = articleID;
 
@@ -144,18 +158,27 @@ namespace App1
         }
 
         /// <summary>
-        /// Places images instead of emojis.
+        /// Escapes the markup characters, so a comment shows as the text that was written.
+        /// </summary>
+        private static string Escape(string text)
+        {
+            return text.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+        }
+
+        /// <summary>
+        /// Places images instead of emojis. Longer codes go first, so a code that holds a shorter one
+        /// (such as "]:)" with ":)") stays whole; the codes are looked up escaped, as the comment is.
         /// </summary>
         /// <param name="comment"></param>
         /// <returns></returns>
         private static string PlaceEmojis(string comment)
         {
-            foreach(string key in EmojiMap.Keys)
+            foreach(string key in EmojiMap.Keys.OrderByDescending(k => k.Length))
             {
-                if (comment.Contains(key))
+                if (comment.Contains(Escape(key)))
                 {
                     // Replace
-                    comment = comment.Replace(key, "<span style='display:inline-block; width:20px; height:20px; background-image:url("
+                    comment = comment.Replace(Escape(key), "<span style='display:inline-block; width:20px; height:20px; background-image:url("
                         + AppConfig.BASE_URL + EMOJI_FOLDER_PATH + EmojiMap[key] + ")'></span>");
                 }
             }
@@ -186,7 +209,16 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_ADD_COMMENT);
-            var response = await HttpClientComments.PostAsync(uri, content);
+            HttpResponseMessage response;
+            try
+            {
+                response = await HttpClientComments.PostAsync(uri, content);
+            }
+            catch (Exception ex)
+            {
+                LoadError?.Invoke("Kommentar-Upload: " + ex.Message);
+                return;
+            }
 
             Console.Write("Response add comment: " + response.StatusCode);
 
@@ -215,7 +247,16 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_DELETE_COMMENT);
-            var response = await HttpClientComments.PostAsync(uri, content);
+            HttpResponseMessage response;
+            try
+            {
+                response = await HttpClientComments.PostAsync(uri, content);
+            }
+            catch (Exception ex)
+            {
+                LoadError?.Invoke("Kommentar löschen: " + ex.Message);
+                return;
+            }
 
             Console.Write("Response delete comment: " + response.StatusCode);
 
@@ -248,7 +289,16 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_INCREASE_HITS);
-            var response = await HttpClientComments.PostAsync(uri, content);
+            HttpResponseMessage response;
+            try
+            {
+                response = await HttpClientComments.PostAsync(uri, content);
+            }
+            catch (Exception ex)
+            {
+                LoadError?.Invoke("Aufruf-Anzahl aktualisieren: " + ex.Message);
+                return;
+            }
 
             Console.Write("Response increase hits: " + response.StatusCode);
 

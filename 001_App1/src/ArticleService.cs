@@ -72,8 +72,8 @@ namespace App1
 
                         item.backgroundcolor = Color.White;
 
-                        // Add category name
-                        item.catname = Categories[item.catid];
+                        // Add category name (none when the categories could not be loaded)
+                        item.catname = Categories.TryGetValue(item.catid, out string catname) ? catname : "";
                         // Add cat color
                         item.catcolor = UserListModel.GetArticleGroupColorById(item.catid);
 

@@ -116,9 +116,16 @@ namespace App1.Services
 				});
 
 				var uriJoomla = new Uri(AppConfig.BASE_URL + QUERY_CREATE);
-				// Unlike the image step, exceptions from this request are not caught here and
-				// escape the async void method.
-				var responseUpload = await HttpClient.PostAsync(uriJoomla, formContent);
+				HttpResponseMessage responseUpload;
+				try
+				{
+					responseUpload = await HttpClient.PostAsync(uriJoomla, formContent);
+				}
+				catch (Exception exc)
+				{
+					UploadError?.Invoke("Artikel-Upload: " + exc.Message);
+					return;
+				}
 
 				Console.WriteLine("Put article. StatusCode: " + responseUpload.StatusCode + " ReasonPhrase: " + responseUpload.ReasonPhrase);
 

@@ -123,8 +123,18 @@ namespace App1
                 };
                 var content = new FormUrlEncodedContent(values);
                 Uri uri = new Uri(AppConfig.BASE_URL + QUERY_CREATE);
-                HttpResponseMessage response = await HttpClient.PostAsync(uri, content);
-                string result = await response.Content.ReadAsStringAsync();
+                HttpResponseMessage response;
+                string result;
+                try
+                {
+                    response = await HttpClient.PostAsync(uri, content);
+                    result = await response.Content.ReadAsStringAsync();
+                }
+                catch (Exception ex)
+                {
+                    UploadError?.Invoke("Event-Upload: " + ex.Message);
+                    return;
+                }
                 Console.WriteLine("Reponsecontent: " + result.ToString());
 
                 Console.WriteLine("Put event. StatusCode: " + response.StatusCode + " ReasonPhrase: " + response.ReasonPhrase);

@@ -55,8 +55,11 @@ namespace App1.Droid
             {
                 return;
             }
-            //read values from notification
-            var values = new string[4] { message.Title, message.Body, message.Data["type"], message.Data["id"] };
+            //read values from notification (a push without data has no type and id, and opens nothing)
+            string type = null, id = null;
+            message.Data?.TryGetValue("type", out type);
+            message.Data?.TryGetValue("id", out id);
+            var values = new string[4] { message.Title, message.Body, type, id };
 
             SendLocalNotification(values);
             SendMessageToMainPage(values);
@@ -77,6 +80,9 @@ namespace App1.Droid
             // through OnNewIntent rather than a new OnCreate.
             intent.AddFlags(Android.Content.ActivityFlags.ClearTop);
             intent.PutExtra("message", values[1]);
+            // Type and id go along, so that OnNewIntent opens the item when the notification is tapped.
+            intent.PutExtra("type", values[2]);
+            intent.PutExtra("id", values[3]);
 
             var random = new System.Random();
             // A random request code keeps each PendingIntent distinct, so a one-shot intent

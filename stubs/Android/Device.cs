@@ -142,10 +142,11 @@ namespace Headless
         }
 
         // A push arrives: the hub's listener is called on a background thread, as Firebase's service does.
+        // Without a type its data are empty.
         public static void Push(string type, string id, string title, string body)
         {
             var listener = NotificationHub.Listener ?? throw new PhoneException("no notification hub listener");
-            var message = new NotificationMessage { Title = title, Body = body, Data = new Dictionary<string, string> { ["type"] = type, ["id"] = id } };
+            var message = new NotificationMessage { Title = title, Body = body, Data = type == null ? new Dictionary<string, string>() : new Dictionary<string, string> { ["type"] = type, ["id"] = id } };
             var thread = new Thread(() => listener.OnPushNotificationReceived(Android.App.Application.Instance, message)) { Name = "push" };
             thread.Start();
             thread.Join();

@@ -76,6 +76,7 @@ static void Execute(string command, string rest)
         case "accept": Ui(() => Device.Answer(true)); break;
         case "cancel": Ui(() => Device.Answer(false)); break;
         case "push": a = Args(rest, 4); Device.Push(a[0], a[1], a[2], a[3]); break;
+        case "message": a = Args(rest, 2); Device.Push(null, null, a[0], a[1]); break;
         case "notification": Device.TapNotification(); break;
         case "open": a = Args(rest, 2); Device.Open(a[0], a[1]); break;
         case "offline": Ui(() => Connectivity.SetNetworkAccess(NetworkAccess.None)); break;

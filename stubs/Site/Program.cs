@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Net;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 
 const string Fmt = "yyyy-MM-dd HH:mm:ss";
@@ -128,8 +129,11 @@ app.MapDelete("/api/v1/index.php/content/delete/{id}", (HttpRequest r, string id
     }
 });
 
-app.MapGet("/api/v1/index.php/user/login/{username}/{password}", (HttpResponse resp, string username, string password) =>
+app.MapGet("/api/v1/index.php/user/login/{username}/{password}", (HttpRequest r, HttpResponse resp) =>
 {
+    // Each credential is one escaped path segment, decoded once (the route values keep "%2F").
+    string[] path = r.HttpContext.Features.Get<IHttpRequestFeature>().RawTarget.Split('?')[0].Split('/');
+    string username = Uri.UnescapeDataString(path[^2]), password = Uri.UnescapeDataString(path[^1]);
     var user = seed.users.FirstOrDefault(u => u.username == username && u.password == password);
     if (user == null) return Json(new { status = "401", msg = "Benutzername oder Passwort falsch" });
     string session = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant();

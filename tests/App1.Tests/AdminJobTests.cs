@@ -39,7 +39,7 @@ public class AdminJobTests
         Assert.Contains("Button#ButtonLogin \"Anmelden\"", phone.Do("tap ButtonLogout"));
         Assert.DoesNotContain("ButtonAddArticle", phone.Do("back"));
 
-        phone.LogIn("mitglied", "mitglied123"); // a member of no admin group
+        phone.LogIn("mitglied", "mitglied/123#"); // a member of no admin group
         Assert.DoesNotContain("ButtonAddArticle", phone.Screen);
     }
 

@@ -8,8 +8,9 @@ namespace App1.Tests;
 // The device jobs through the phone: pushes, tapping a background push, offline and back.
 public class DeviceJobTests
 {
-    // A push while the app runs shows a notification and an alert that opens its event; a push
-    // that arrives as the app starts opens its article at once; switched off, pushes show nothing.
+    // A push while the app runs shows a notification and an alert that opens its event, and so does
+    // tapping the notification; a push without data opens nothing; a push that arrives as the app
+    // starts opens its article at once; switched off, pushes show nothing.
     [Fact]
     public void PushWhileRunningAtStartAndSwitchedOff()
     {
@@ -26,6 +27,10 @@ public class DeviceJobTests
         Assert.Contains("ALERT Termin: Skiwochenende kommt [Anzeigen] [Abbrechen]", push);
         Assert.Contains("TITLE Skiwochenende", phone.Do("accept"));
         phone.Do("back");
+        Assert.Contains("TITLE Skiwochenende", phone.Do("notification"));
+        phone.Do("back");
+        Assert.Contains("NOTIFICATION Vorstand: Sitzung am Freitag", phone.Do("message Vorstand Sitzung am Freitag"));
+        Assert.Contains("ListView#EventList", phone.Do("accept")); // the list stays
 
         phone.Do("tap ButtonShowSettings");
         Assert.Contains("Switch#SwitchNotifications off", phone.Do("toggle SwitchNotifications"));

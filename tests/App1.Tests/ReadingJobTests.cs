@@ -40,7 +40,8 @@ public class ReadingJobTests
         Assert.Contains("| Neuschnee am Wochenende |", articles);
     }
 
-    // An article's details with comments and emoji pictures; views count; open; share.
+    // An article's details with comments and emoji pictures; views count; open; share; with the
+    // site gone it still opens.
     [Fact]
     public void ReadAnArticle()
     {
@@ -58,28 +59,34 @@ public class ReadingJobTests
 
         phone.Do("back");
         Assert.Contains("WEB Aufrufe: 14", phone.Do("select all 0"));
+
+        phone.Site.Dispose();
+        phone.Do("back");
+        Assert.Contains("TITLE " + Article, phone.Do("select all 0"));
     }
 
-    // A logged-in member comments; an empty comment and a second one within 10 minutes are refused.
+    // A logged-in member (a password with a slash and a hash) comments, and the text shows as written;
+    // an empty comment and a second one within 10 minutes are refused.
     [Fact]
     public void WriteAComment()
     {
         using var phone = new TestPhone();
-        phone.LogIn("mitglied", "mitglied123");
+        phone.LogIn("mitglied", "mitglied/123#");
         Assert.Contains("Editor#InputComment", phone.Do("select all 0"));
 
         Assert.Contains("ALERT Hinweis: Bitte geben Sie einen Kommentar ein.", phone.Do("tap Senden"));
         phone.Do("accept");
 
-        phone.Do("type InputComment Bin beim nächsten Heimspiel dabei");
-        Assert.Matches(@"WEB Maria Mitglied, \d\d\.\d\d\.\d{4}\nWEB Bin beim nächsten Heimspiel dabei\n", phone.Do("tap Senden"));
+        phone.Do("type InputComment Bin beim nächsten Heimspiel dabei, Treffpunkt <Vereinsheim>");
+        Assert.Matches(@"WEB Maria Mitglied, \d\d\.\d\d\.\d{4}\nWEB Bin beim nächsten Heimspiel dabei, Treffpunkt <Vereinsheim>\n", phone.Do("tap Senden"));
 
         phone.Do("type InputComment Noch ein Kommentar");
         Assert.Contains("ALERT Fehler: Zwischen zwei Kommentaren müssen mindestens 10 Minuten liegen.", phone.Do("tap Senden"));
         Assert.DoesNotContain("WEB Noch ein Kommentar", phone.Do("accept"));
     }
 
-    // Only an admin of the article's department sees delete links; following one deletes the comment.
+    // Only an admin of the article's department sees delete links; following one deletes the comment;
+    // with the site gone, deleting or writing a comment says so.
     [Fact]
     public void DeleteACommentAsDepartmentAdmin()
     {
@@ -93,6 +100,12 @@ public class ReadingJobTests
         string page = phone.Do("link app1://deletecomment/1");
         Assert.DoesNotContain("Super Spiel", page);
         Assert.Contains("WEB Weiter so! [link: app1://deletecomment/2 Löschen]", page);
+
+        phone.Site.Dispose();
+        Assert.Contains("ALERT Fehler: Kommentar löschen: ", phone.Do("link app1://deletecomment/2"));
+        phone.Do("accept");
+        phone.Do("type InputComment Danke");
+        Assert.Contains("ALERT Fehler: Kommentar-Upload: ", phone.Do("tap Senden"));
     }
 
     // An admin of the department deletes an article after the confirm alert; cancel keeps it.

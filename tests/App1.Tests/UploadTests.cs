@@ -90,6 +90,17 @@ public class UploadTests : ServiceTest
     }
 
     [Fact]
+    public async Task UploadsWithTheSiteGoneReportAnError()
+    {
+        Assert.True(await Login("admin.fussball", "fussball123"));
+        AppConfig.BASE_URL = "http://127.0.0.1:1/"; // nothing answers there
+
+        Assert.StartsWith("Artikel-Upload: ", await UploadArticle(NewArticle("template_fussball.jpg")));
+        Assert.StartsWith("Event-Upload: ", await UploadEvent(NewEvent("template_fussball.jpg")));
+        Assert.Equal(0, EventUploadService.EventsUploadedToday);
+    }
+
+    [Fact]
     public async Task EventWithTheTemplatePictureIsListed()
     {
         Assert.True(await Login("admin.fussball", "fussball123"));
