@@ -209,14 +209,9 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_ADD_COMMENT);
-            HttpResponseMessage response;
-            try
+            var response = await Post(uri, content, "Kommentar-Upload: ");
+            if (response == null)
             {
-                response = await HttpClientComments.PostAsync(uri, content);
-            }
-            catch (Exception ex)
-            {
-                LoadError?.Invoke("Kommentar-Upload: " + ex.Message);
                 return;
             }
 
@@ -247,14 +242,9 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_DELETE_COMMENT);
-            HttpResponseMessage response;
-            try
+            var response = await Post(uri, content, "Kommentar löschen: ");
+            if (response == null)
             {
-                response = await HttpClientComments.PostAsync(uri, content);
-            }
-            catch (Exception ex)
-            {
-                LoadError?.Invoke("Kommentar löschen: " + ex.Message);
                 return;
             }
 
@@ -289,14 +279,9 @@ namespace App1
             var content = new FormUrlEncodedContent(values);
 
             Uri uri = new Uri(AppConfig.BASE_URL + FEEDBACK_URL + QUERY_INCREASE_HITS);
-            HttpResponseMessage response;
-            try
+            var response = await Post(uri, content, "Aufruf-Anzahl aktualisieren: ");
+            if (response == null)
             {
-                response = await HttpClientComments.PostAsync(uri, content);
-            }
-            catch (Exception ex)
-            {
-                LoadError?.Invoke("Aufruf-Anzahl aktualisieren: " + ex.Message);
                 return;
             }
 
@@ -314,6 +299,22 @@ namespace App1
             else
             {
                 LoadError?.Invoke("Aufruf-Anzahl aktualisieren: " + response.StatusCode);
+            }
+        }
+
+        /// <summary>
+        /// Posts the form. A request that fails is reported through LoadError and gives null.
+        /// </summary>
+        private static async Task<HttpResponseMessage> Post(Uri uri, FormUrlEncodedContent content, string errorPrefix)
+        {
+            try
+            {
+                return await HttpClientComments.PostAsync(uri, content);
+            }
+            catch (Exception ex)
+            {
+                LoadError?.Invoke(errorPrefix + ex.Message);
+                return null;
             }
         }
 
