@@ -165,7 +165,7 @@ namespace App1.Droid
             NotificationReceived?.Invoke(message);
         }
 
-        public delegate void NotificationReceivedHandler(INotificationMessage messgae);
+        public delegate void NotificationReceivedHandler(INotificationMessage message);
         public NotificationReceivedHandler NotificationReceived;
     }
 }

@@ -270,10 +270,10 @@ namespace App1
 
         public void OnSendClicked(object sender, EventArgs e)
         {
-            this.SubmitArticle();
+            this.SubmitEvent();
 		}
 
-		async void SubmitArticle()
+		async void SubmitEvent()
         {
 			if (string.IsNullOrEmpty(InputTitle.Text) || string.IsNullOrEmpty(InputText.Text))
             {               

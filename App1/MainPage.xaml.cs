@@ -278,7 +278,7 @@ namespace App1 {
 			if (this.SettingsPage == null) {
 				this.SettingsPage = new SettingsPage();
 				this.SettingsPage.LoginClicked += SettingsPage_LoginClickedHandler;
-				this.SettingsPage.LogoutClicked += SettinsPage_LogoutClickedHandler;
+				this.SettingsPage.LogoutClicked += SettingsPage_LogoutClickedHandler;
 			}
 			this.Navigation.PushAsync(SettingsPage, true);
 		}
@@ -289,7 +289,7 @@ namespace App1 {
 			StartLoginProcess(new LoginOptions() { Username = AdminService.Username, Password = AdminService.Password, DelegateOnSuccess = null, ShowLoginPage = false, LoginPageTitle = "", ShowPopupOnFail = false });
 		}
 
-		private void SettinsPage_LogoutClickedHandler() {
+		private void SettingsPage_LogoutClickedHandler() {
 			if (!CheckInternetConnection()) {
 				return;
 			}

@@ -44,17 +44,17 @@ namespace App1.Services
             ArticleDataImage articleDataImage = new ArticleDataImage();
 
             string imageName = "";
-			bool isResourcesImage = false;
+			bool uploadImage = false;
 
 			if (string.IsNullOrEmpty(item.upload_image_name))
             {
 				imageName = AppConfig.IMAGE_RESOURCES_URL + item.resources_image_name;
-				isResourcesImage = false;
+				uploadImage = false;
 			}
             else
             {
 				imageName = AppConfig.IMAGE_UPLOAD_URL + item.upload_image_name;
-				isResourcesImage = true;
+				uploadImage = true;
 			}
 
 			articleDataImage.image_intro = imageName;
@@ -64,9 +64,9 @@ namespace App1.Services
 
             bool success = true;
 
-			// Despite the name, this flag is true for a user-uploaded photo; stock resource images
-			// are already on the server and skip the SFTP step.
-			if (isResourcesImage)
+			// Only a user-uploaded photo goes over SFTP; stock resource images are already on the
+			// server and skip this step.
+			if (uploadImage)
 			{
 				// Upload Image (only for non-default images)
 				try
