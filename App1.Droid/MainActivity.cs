@@ -99,7 +99,7 @@ namespace App1.Droid
                 .SetContentIntent(pendingIntent);
 
             // Channel ids exist only from API 26, so older versions skip this call.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 notificationBuilder.SetChannelId(AppConfig.NotificationChannelName);
             }

@@ -151,7 +151,7 @@ namespace App1
             FilenameHasTimestamp = false;
 
             // Display the image source
-            ((Image)FindByName("ChosenImage")).Source = ImageSource.FromStream(() => File.GetStream());
+            ChosenImage.Source = ImageSource.FromStream(() => File.GetStream());
         }
 
         // Checks the required permissions

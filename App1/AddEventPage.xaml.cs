@@ -156,7 +156,7 @@ namespace App1
 				File = file;
 				FilenameHasTimestamp = false;
 
-			    (FindByName("ChosenImage") as Image).Source = ImageSource.FromStream(() =>
+			    ChosenImage.Source = ImageSource.FromStream(() =>
 			    {
 			        return File.GetStream();
 			    });

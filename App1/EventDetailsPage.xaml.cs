@@ -30,8 +30,8 @@ namespace App1
 
         private void InitWebview()
         {
-            this.WebView.Navigating += new EventHandler<WebNavigatingEventArgs>(Webview_NavigatingHandler);
-            this.WebView.Navigated += new EventHandler<WebNavigatedEventArgs>(Webview_NavigatedHandler);
+            this.WebView.Navigating += Webview_NavigatingHandler;
+            this.WebView.Navigated += Webview_NavigatedHandler;
         }
 
         public void SetData(EventDataItem sourceItem)

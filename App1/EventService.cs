@@ -239,10 +239,7 @@ namespace App1
                 }
 
                 // DayOfWeek numbers Sunday as 0, which is why WeekDays begins with "So".
-                int week_day_num = (int)dt.DayOfWeek;
-                string week_day = WeekDays[week_day_num];
-
-                date += week_day + ", " + day + "." + month + "." + dt.Year.ToString();
+                date += WeekDays[(int)dt.DayOfWeek] + ", " + day + "." + month + "." + dt.Year.ToString();
             }
             if (!allDay)
             {

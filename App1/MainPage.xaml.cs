@@ -98,13 +98,13 @@ namespace App1 {
 					listview.ItemsSource = ArticleModel.ArticleCollections[col.Key];
 					// Row height is one fifth of the screen height, so for example 800 gives rows
 					// of 160.
-					listview.RowHeight = (int)App.ScreenHeight / 5;
+					listview.RowHeight = App.ScreenHeight / 5;
 					listview.RefreshCommand = RefreshCommand;
 					ArticleContentPages.Add(listview.Parent as ContentPage);
 				}
 			}
 			EventList.ItemsSource = EventModel.EventCollection;
-			EventList.RowHeight = (int)App.ScreenHeight / 5;
+			EventList.RowHeight = App.ScreenHeight / 5;
 			EventList.RefreshCommand = RefreshCommand;
 		}
 

@@ -31,7 +31,7 @@ namespace App1.Pages
 
         private void InitWebview()
         {
-            this.WebView.Navigating += new EventHandler<WebNavigatingEventArgs>(Webview_NavigatingHandler);
+            this.WebView.Navigating += Webview_NavigatingHandler;
         }
 
         public void SetArticleData(ArticleDataItem item)
